@@ -42,9 +42,16 @@ sealed class Programm : IDisposable
         psi.Environment["ProgramFiles"] = Path.Combine(top.FullName, "stubs", "ProgramFiles");
         psi.Environment["MONO_IOMAP"] = "all";
         proc = Process.Start(psi);
-        string[] pt = Warte(() => File.Exists(StateFile) ? File.ReadAllText(StateFile).Split(':') : null);
+        string[] pt = Warte(State).Split(':');
         Port = int.Parse(pt[0]); Token = pt[1];
         return this;
+    }
+
+    // Inhalt von helper.txt, sobald er ganz geschrieben ist.
+    public string State()
+    {
+        string s = File.Exists(StateFile) ? File.ReadAllText(StateFile) : "";
+        return s.Contains(':') ? s : null;
     }
 
     // Setzt einen ProgId-Wert dort, wo Mono die Registry von HKCU für dieses HOME hält.

@@ -84,9 +84,9 @@ public class StartTests
             p.Rufe("GET", "/");
             Assert.False(Directory.Exists(alt));
             Assert.True(Directory.Exists(neu));
-            string state = File.ReadAllText(p.StateFile);
+            string state = p.State();
             File.Delete(p.StateFile);
-            Assert.Equal(state, Programm.Warte(() => File.Exists(p.StateFile) ? File.ReadAllText(p.StateFile) : null));
+            Assert.Equal(state, Programm.Warte(p.State));
         }
     }
 
